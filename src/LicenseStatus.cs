@@ -1,0 +1,17 @@
+namespace MelveVo.Plugin.Misc.BillbeeIntegration
+{
+    /// <summary>
+    /// Numbers are set explicitly and no member uses 2; keep existing values when adding members.
+    /// </summary>
+    public enum LicenseStatus
+    {
+        Unregistered = 0,
+        Registered = 1,
+        Expired = 3,
+        BadProof = 4,
+        BadSerialNumber = 5,
+        Development = 6,
+        ContactToSupport = 7,
+        TrialExpired = 8
+    }
+}
