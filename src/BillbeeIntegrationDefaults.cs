@@ -97,5 +97,52 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
         public static readonly TimeSpan LockTime = TimeSpan.FromMinutes(2);
         //minimum pause between two outgoing REST requests
         public static readonly TimeSpan MinRestRequestInterval = TimeSpan.FromMilliseconds(550);
+
+        //names of the order parameters Billbee sends with AckOrder and SetOrderState
+        public static class UrlParams
+        {
+            public const string OrderId = "OrderId";
+            public const string StateId = "NewStateId";
+            public const string StateName = "NewStateName";
+            public const string StateIdOnly = "NewStateTypeId";
+            public const string Comment = "Comment";
+            public const string TrackingNumber = "TrackingCode";
+            public const string Carrier = "ShippingCarrier";
+            public const string TrackingUrl = "TrackingUrl";
+        }
+
+        //names of the product parameters Billbee sends with SetStock
+        public static class Parameters
+        {
+            public const string ProductId = "ProductId";
+            public const string StockValue = "AvailableStock";
+        }
+
+        //answers of SetStock
+        public static class Messages
+        {
+            public const string Ok = "OK";
+            public const string MissingParameter = "Billbee parameter ProductId is required.";
+            public const string InvalidStockValue = "Billbee parameter AvailableStock is missing or not a number.";
+            public const string ProductNotFound = "Billbee product was not found.";
+            public const string StockLocked = "The product's stock is being changed by another request; try again.";
+        }
+
+        //log texts of SetStock; ProcessedSuffix also ends the texts of a changed stock ("3 -> 5 units")
+        public static class StockResults
+        {
+            public const string IgnoredByManageInventoryMethod = "The product's stock is not managed; nothing changed.";
+            public const string MissingProductAttributes = "The product manages stock by attributes, but the id names no attribute combination; nothing changed.";
+            public const string MissingWarehouseRecord = "The product has no warehouse inventory record; nothing changed.";
+            public const string ProcessedPrefix = "Stock unchanged at";
+            public const string ProcessedSuffix = " units";
+        }
+
+        //locale resource keys
+        public static class Locales
+        {
+            //stock quantity history message of a stock set by Billbee; {0} is the new quantity
+            public const string StockHistory = ResourcePrefix + "StockHistory";
+        }
     }
 }

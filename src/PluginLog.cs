@@ -4,7 +4,7 @@ public static class PluginLog
 {
     public const int ReleaseVersion = 100;
     public static string SystemName => $"MelveVo.{Folder}";
-    public static string SystemName2 => $"MelveVo.{nameof(BillbeeIntegrationProvider)}";
+    public static string SystemName2 => $"MelveVo.{nameof(BillbeeIntegrationPlugin)}";
     public static string SystemName2All => "SimpleOrderExport";
     public static string SystemName3 => $"MelveVo.{nameof(BillbeeIntegrationTask)}";
     public static string Folder => "Misc.BillbeeIntegration";

@@ -173,7 +173,7 @@ public partial class BillbeeApiController : BasePluginController
         {
             stopwatch.Stop();
             await _logger.ErrorAsync($"Billbee API action {normalizedAction} failed for store {store.Id}: {ex.Message}", ex);
-            await _logService.LogAsync(settings, store.Id, BillbeeLogDirection.Inbound, normalizedAction, BillbeeLogLevel.Error, $"{ApiLogPrefixFailed}{ex.Message}", loggedRequest + " (see system log for exception details)", errorStatusCode: StatusCodes.Status500InternalServerError, durationMs: (int)stopwatch.ElapsedMilliseconds, ipAddress: ipAddress);
+            await _logService.LogAsync(settings, store.Id, BillbeeLogDirection.Inbound, normalizedAction, BillbeeLogLevel.Error, $"{ApiLogPrefixFailed}{ex.Message}", loggedRequest + " (see system log for exception details)", httpStatus: StatusCodes.Status500InternalServerError, durationMs: (int)stopwatch.ElapsedMilliseconds, ipAddress: ipAddress);
             return ContentResult(StatusCodes.Status500InternalServerError, ApiMessageInternalError);
         }
 
@@ -224,7 +224,7 @@ public partial class BillbeeApiController : BasePluginController
                 return;
 
             await _staticCacheManager.SetAsync(ipCacheKey, true);
-            await _logService.LogAsync(settings, store.Id, BillbeeLogDirection.Inbound, string.IsNullOrWhiteSpace(action) ? ApiActionUnknown : action, BillbeeLogLevel.Warning, string.IsNullOrEmpty(settings.SecretKey) ? ApiLogReasonNoSecretKey : ApiLogReasonSignatureInvalid, $"{Request.Method}{ApiLogPathSeparator}{Request.Path}", durationMs: durationMs, ipAddress: ipAddress, errorStatusCode: StatusCodes.Status401Unauthorized);
+            await _logService.LogAsync(settings, store.Id, BillbeeLogDirection.Inbound, string.IsNullOrWhiteSpace(action) ? ApiActionUnknown : action, BillbeeLogLevel.Warning, string.IsNullOrEmpty(settings.SecretKey) ? ApiLogReasonNoSecretKey : ApiLogReasonSignatureInvalid, $"{Request.Method}{ApiLogPathSeparator}{Request.Path}", durationMs: durationMs, ipAddress: ipAddress, httpStatus: StatusCodes.Status401Unauthorized);
         }
         catch
         {
@@ -271,8 +271,8 @@ public partial class BillbeeApiController : BasePluginController
                 return;
 
             await _staticCacheManager.SetAsync(storeCacheKey, true);
-            await _genericAttributeService.SaveAttributeAsync(store, BillbeeIntegrationDefaults.LastEndpointReachedAttribute, DateTime.UtcNow.ToString(DateTimeUtcRoundTripFormat, CultureInfo.InvariantCulture));
-            await _genericAttributeService.SaveAttributeAsync(store, BillbeeIntegrationDefaults.LastEndpointActionAttribute, action ?? string.Empty);
+            await _genericAttributeService.SaveAttributeAsync(store, BillbeeIntegrationDefaults.LastRequestUtcAttribute, DateTime.UtcNow.ToString(DateTimeUtcRoundTripFormat, CultureInfo.InvariantCulture));
+            await _genericAttributeService.SaveAttributeAsync(store, BillbeeIntegrationDefaults.LastRequestActionAttribute, action ?? string.Empty);
         }
         catch
         {

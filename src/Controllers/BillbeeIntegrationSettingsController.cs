@@ -44,13 +44,13 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
 
     private const string LocalePrefix = "Plugins.MelveVo.Plugin.Misc.BillbeeIntegration.";
 
-    private static string _viewPath(string viewName) => "~/Plugins/MelveVo.Billbee.Integration/Views/" + viewName + ".cshtml";
+    private static string _viewPath(string viewName) => BillbeeIntegrationDefaults.ViewPath + viewName + ".cshtml";
 
     private IActionResult _configureRedirect()=> RedirectToAction("Configure", "BillbeeIntegrationSettings", new { area = AreaNames.ADMIN });
 
     private Task<string> _t(string key) => _localizationService.GetResourceAsync(LocalePrefix + key);
 
-    private static bool _isValidSecretKey(string? value) => !string.IsNullOrEmpty(value) && Regex.IsMatch(value, @"^[0-9a-f]{32}$");
+    private static bool _isValidSecretKey(string? value) => !string.IsNullOrEmpty(value) && Regex.IsMatch(value, BillbeeIntegrationDefaults.SecretKeyPattern);
 
     private static TEnum _safeEnum<TEnum>(int value, TEnum fallback) where TEnum : struct, Enum
         => Enum.IsDefined(typeof(TEnum), value) ? (TEnum)(object)value : fallback;
@@ -231,7 +231,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
             return;
         var licenseResult = await _test.GetLicenseStatusAsync();
 
-        if (licenseResult == LicenseStatus.Licensed || licenseResult == LicenseStatus.Development)
+        if (licenseResult == LicenseStatus.Registered || licenseResult == LicenseStatus.Development)
             _notificationService.WarningNotification(message);
         else
             _notificationService.ErrorNotification(message);
@@ -242,6 +242,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
     {
         using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);
         request.Headers.TryAddWithoutValidation("Accept", "application/json");
+        request.Headers.TryAddWithoutValidation("User-Agent", BillbeeIntegrationDefaults.SelfTestUserAgent);
         if (!string.IsNullOrEmpty(settings.BasicAuthUserName) && !string.IsNullOrEmpty(settings.BasicAuthPassword))
             request.Headers.TryAddWithoutValidation(
                 "Authorization",
@@ -375,7 +376,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
             var token = BillbeeKeyAuthenticator.ComputeKey(settings.SecretKey, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             var stopwatch = Stopwatch.StartNew();
             var (validStatus, raw, validError) = await _sendBillbeeAsync(
-                client, $"{endpointUrl}?BillbeeId={Uri.EscapeDataString(token)}&startDate={Uri.EscapeDataString(startDate)}", settings);
+                client, $"{endpointUrl}?{BillbeeApiController.ActionParamName}=GetOrders&{BillbeeApiController.ApiKeyParamName}={Uri.EscapeDataString(token)}&StartDate={Uri.EscapeDataString(startDate)}", settings);
             stopwatch.Stop();
 
             if (validStatus != 200)
@@ -389,8 +390,8 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
             try
             {
                 var root = JObject.Parse(raw!);
-                var totalCount = root["TotalCount"] ?? throw new FormatException("response has no TotalCount");
-                orderCount = totalCount.Value<int?>("TotalCount").GetValueOrDefault();
+                var totalCount = root["paging"]?["totalCount"] ?? throw new FormatException("response has no paging.totalCount");
+                orderCount = totalCount.ToObject<int?>().GetValueOrDefault();
             }
             catch (Exception ex)
             {
@@ -398,7 +399,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
             }
 
             var (invalidStatus, _, invalidError) = await _sendBillbeeAsync(
-                client, $"{endpointUrl}?BillbeeId=0000000000000000:0&startDate={Uri.EscapeDataString(startDate)}", settings);
+                client, $"{endpointUrl}?{BillbeeApiController.ActionParamName}=GetOrders&{BillbeeApiController.ApiKeyParamName}=0000000000000000&StartDate={Uri.EscapeDataString(startDate)}", settings);
 
             if (invalidStatus != StatusCodes.Status401Unauthorized)
             {

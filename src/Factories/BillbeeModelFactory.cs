@@ -114,7 +114,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
             url = "https://" + url[7..];
         }
 
-        return url + BillbeeApiPaths.Orders;
+        return url + BillbeeIntegrationDefaults.ApiRoutePath;
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
     public virtual async Task<string> GetLastRequestTextAsync(Store store)
     {
         string timestamp = await _genericAttributeService.GetAttributeAsync<string>(store,
-            BillbeeIntegrationDefaults.LastRequestUtcAttributeKey);
+            BillbeeIntegrationDefaults.LastRequestUtcAttribute);
 
         if (string.IsNullOrWhiteSpace(timestamp)
             || !DateTime.TryParse(timestamp, CultureInfo.InvariantCulture,
@@ -139,7 +139,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
         }
 
         string action = await _genericAttributeService.GetAttributeAsync<string>(store,
-            BillbeeIntegrationDefaults.LastRequestActionAttributeKey);
+            BillbeeIntegrationDefaults.LastRequestActionAttribute);
 
         DateTime userTime = await _dateTimeHelper.ConvertToUserTimeAsync(lastRequestUtc.ToUniversalTime(), DateTimeKind.Utc);
 
@@ -226,7 +226,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
         };
 
         model.AvailableDefaultPaymentTypes = BillbeeMappingHelper.PaymentTypes
-            .Select(type => new SelectListItem { Text = $"{type.Name} - {type.TypeId}", Value = type.TypeId.ToString(CultureInfo.InvariantCulture) })
+            .Select(type => new SelectListItem { Text = $"{type.Name} - {type.Id}", Value = type.Id.ToString(CultureInfo.InvariantCulture) })
             .ToList();
 
         model.AvailablePaymentTypes = model.AvailableDefaultPaymentTypes
@@ -564,7 +564,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
 
     private async Task<string> GetLocaleValueAsync(string key)
     {
-        return await _locService.GetResourceAsync(LocalizationDefaults.ResourcePrefix + key);
+        return await _locService.GetResourceAsync(key);
     }
 
     private async Task<DateTime?> LocalizeUtcAsync(DateTime? utcDate)

@@ -348,7 +348,7 @@ public class BillbeeOrderBuilder
             {
                 var combination = await _productAttributeParser.FindProductAttributeCombinationAsync(product, orderItem.AttributesXml);
                 if (combination != null)
-                    productId = product.Id.ToString(CultureInfo.InvariantCulture) + '_' + combination.Id.ToString(CultureInfo.InvariantCulture);
+                    productId = BillbeeProductBuilder.GetBillbeeProductId(product.Id, combination.Id);
             }
 
             var taxRate = GetTaxRate(orderItem.PriceInclTax, orderItem.PriceExclTax, order, orderTaxRates);
@@ -357,7 +357,7 @@ public class BillbeeOrderBuilder
             var options = BillbeeMappingHelper.ParseOptions(orderItem.AttributeDescription)
                 .Select(option => new BillbeeOrderProductOption
                 {
-                    Name = option.Name,
+                    Name = option.Key,
                     Value = option.Value
                 }).ToList();
 
@@ -381,7 +381,7 @@ public class BillbeeOrderBuilder
             {
                 model.OrderProducts.Add(new BillbeeOrderProduct
                 {
-                    Name = await _localizationService.GetResourceAsync($"{Domain.Constants.ResourcePrefix}{resourceKey}", order.CustomerLanguageId),
+                    Name = await _localizationService.GetResourceAsync($"{BillbeeIntegrationDefaults.ResourcePrefix}{resourceKey}", order.CustomerLanguageId),
                     Quantity = decimal.One,
                     UnitPrice = amount,
                     DiscountPercent = decimal.Zero,

@@ -98,7 +98,7 @@ public class BillbeeOrderStateService(
     /// </summary>
     protected virtual async Task<bool> RunLockedAsync(int orderId, Func<Task> action)
         => await _locker.PerformActionWithLockAsync(
-            BillbeeIntegrationDefaults.OrderProcessingResourcePrefix + orderId.ToString(CultureInfo.InvariantCulture),
+            BillbeeIntegrationDefaults.OrderLockPrefix + orderId.ToString(CultureInfo.InvariantCulture),
             BillbeeIntegrationDefaults.LockTime,
             async () =>
             {
@@ -619,7 +619,7 @@ public class BillbeeOrderStateService(
                     {
                         current.TrackingPending = false;
                         await _logService.LogAsync(settings, order.StoreId,
-                            BillbeeLogDirection.None, "Tracking",
+                            BillbeeLogDirection.Outbound, "Tracking",
                             BillbeeLogLevel.Warning,
                             $"Tracking number of order {order.CustomOrderNumber} remained pending even after 24 hours. " +
                             "Tracking number is not received from Billbee.",

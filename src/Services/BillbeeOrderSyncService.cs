@@ -175,7 +175,9 @@ public class BillbeeOrderSyncService : IBillbeeOrderSyncService
         foreach (var orderId in orderIds.Where(existingIds.Contains))
             await _orderSyncRepository.Table
                 .Where(row => row.OrderId == orderId)
-                .Set(row => row.SentOnUtc, utcNow)
+                .Set(row => row.FirstSentOnUtc, row => row.FirstSentOnUtc ?? utcNow)
+                .Set(row => row.LastSentOnUtc, utcNow)
+                .Set(row => row.SentCount, row => row.SentCount + 1)
                 .UpdateAsync();
 
         //rows that did not exist before are created as sent; a later change to that specific order
@@ -186,7 +188,9 @@ public class BillbeeOrderSyncService : IBillbeeOrderSyncService
             {
                 OrderId = order.Id,
                 StoreId = order.StoreId,
-                SentOnUtc = utcNow,
+                FirstSentOnUtc = utcNow,
+                LastSentOnUtc = utcNow,
+                SentCount = 1,
                 //ChangedOnUtc takes the later of now and the order's creation time
                 ChangedOnUtc = utcNowMarker > order.CreatedOnUtc ? utcNowMarker : order.CreatedOnUtc,
                 CreatedOnUtc = utcNowMarker

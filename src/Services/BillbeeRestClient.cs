@@ -26,7 +26,7 @@ public partial class BillbeeRestClient
     public BillbeeRestClient(HttpClient httpClient, IBillbeeLogService logService)
     {
         httpClient.Timeout = Timeout.InfiniteTimeSpan;
-        httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd(BillbeeApiClient.UserAgent);
+        httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd(BillbeeIntegrationDefaults.UserAgent);
         _httpClient = httpClient;
         _logService = logService;
     }
@@ -95,7 +95,7 @@ public partial class BillbeeRestClient
         {
             await WaitForSlotAsync(settings);
 
-            using var request = new HttpRequestMessage(HttpMethod.Get, BillbeeIntegrationDefaults.AppApiBaseUrl + path);
+            using var request = new HttpRequestMessage(HttpMethod.Get, BillbeeIntegrationDefaults.RestApiBaseUrl + path);
             request.Headers.TryAddWithoutValidation(BillbeeApiClient.ApiKeyHeader, GetApiKey(settings));
             request.Headers.TryAddWithoutValidation(BillbeeApiClient.AuthorizationHeader,
                 BillbeeKeyAuthenticator.BuildBasicAuth(settings.RestUserName?.Trim(), settings.RestApiPassword));
@@ -135,10 +135,10 @@ public partial class BillbeeRestClient
             ? BillbeeLogLevel.Information
             : BillbeeLogLevel.Warning;
 
-        await _logService.LogAsync(settings, storeId, BillbeeLogDirection.Out, logAction, logLevel,
+        await _logService.LogAsync(settings, storeId, BillbeeLogDirection.Outbound, logAction, logLevel,
             response.Error ?? $"HTTP {response.StatusCode}",
-            $"GET {BillbeeIntegrationDefaults.AppApiBaseUrl}{path}{Environment.NewLine}HTTP {response.StatusCode}",
-            orderId: orderId, statusCode: response.StatusCode, durationMs: (int)stopwatch.ElapsedMilliseconds, force: true);
+            $"GET {BillbeeIntegrationDefaults.RestApiBaseUrl}{path}{Environment.NewLine}HTTP {response.StatusCode}",
+            orderId: orderId, httpStatus: response.StatusCode, durationMs: (int)stopwatch.ElapsedMilliseconds, isChange: true);
 
         return response;
     }

@@ -97,7 +97,7 @@ public class BillbeeShopApiService(
             var (billbeeOrder, logRounding) = await orderBuilder.BuildOrderAsync(order, settings);
             response.Orders.Add(billbeeOrder);
             var row = rowsByOrderId.GetValueOrDefault(order.Id);
-            if (row?.FirstSentOnUtc is null && !isSelfTest && Math.Abs(logRounding) > 0.10m)
+            if (row?.FirstSentOnUtc is null && !isSelfTest && Math.Abs(logRounding) > BillbeeIntegrationDefaults.RoundingWarningAmount)
                 await LogRoundingAsync(store, settings, order.Id, billbeeOrder, logRounding);
         }
 
@@ -120,10 +120,10 @@ public class BillbeeShopApiService(
             store.Id,
             BillbeeLogDirection.Outbound,
             "GetOrders",
-            BillbeeLogLevel.Debug,
+            BillbeeLogLevel.Warning,
             string.Format(CultureInfo.InvariantCulture, "Order {0}: Rounding {1:F2} (raw total {3:F2}, expected {4:F2}, currency {2})", model.OrderNumber, rounding, model.CurrencyCode, totalRaw, expectedTotal),
             orderId: orderId,
-            statusCode: 200);
+            httpStatus: 200);
     }
 
     protected virtual async Task<BillbeeActionResult> GetOrderAsync(Store store, BillbeeIntegrationSettings settings, Func<string, string> getParameter, bool isSelfTest)

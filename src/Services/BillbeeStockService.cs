@@ -167,7 +167,7 @@ public class BillbeeStockService(
         }
 
         BillbeeActionResult? result = null;
-        var lockKey = $"{BillbeeIntegrationDefaults.Locks.StockUpdate}_{product.Id.ToString(CultureInfo.InvariantCulture)}";
+        var lockKey = $"{BillbeeIntegrationDefaults.ProductLockPrefix}{product.Id.ToString(CultureInfo.InvariantCulture)}";
         var executed = await locker.PerformActionWithLockAsync(lockKey, BillbeeIntegrationDefaults.LockTime, async () =>
         {
             var applied = await ApplyAsync(product, combination, settings, quantity);

@@ -1,0 +1,29 @@
+// Stand-in for nopCommerce (the host program): the system log. Written from the plug-in's callers.
+using Microsoft.Extensions.Logging;
+
+namespace Nop.Services.Logging;
+
+public interface ILogger
+{
+    Task WarningAsync(string message, Exception exception = null);
+
+    Task ErrorAsync(string message, Exception exception = null);
+}
+
+/// <summary>
+/// Writes to the host's logging (category Nop.Services.Logging.Logger).
+/// </summary>
+public class Logger(ILogger<Logger> logger) : ILogger
+{
+    public virtual Task WarningAsync(string message, Exception exception = null)
+    {
+        logger.LogWarning(exception, "{Message}", message);
+        return Task.CompletedTask;
+    }
+
+    public virtual Task ErrorAsync(string message, Exception exception = null)
+    {
+        logger.LogError(exception, "{Message}", message);
+        return Task.CompletedTask;
+    }
+}
