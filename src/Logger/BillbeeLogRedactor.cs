@@ -13,11 +13,11 @@ public static class BillbeeLogRedactor
     public const int MaxLoggedLength = 64 * 1024;
 
     private static readonly Regex JsonEmail = new(
-        @"""email""\s*:\s*""[^""]*""",
+        @"(?<key>""email""\s*:\s*)""[^""]*""",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex JsonPhone1 = new(
-        @"""phone1""\s*:\s*""[^""]*""",
+        @"(?<key>""phone1""\s*:\s*)""[^""]*""",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -27,7 +27,7 @@ public static class BillbeeLogRedactor
         "email|phone1|firstname|lastname|street|housenumber|address2|postcode|city|company|nick_name|vat_id|comment";
 
     private static readonly Regex JsonRedactedProperty = new(
-        @"""(?<key>" + RedactedPropertyPattern + @")""\s*:\s*[^,\}\]]+(?![^{]*})",
+        @"""(?<key>" + RedactedPropertyPattern + @")""\s*:\s*[^,\}\]]+",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static string Redact(string? text)
