@@ -2,6 +2,7 @@
 using MelveVo.Plugin.Misc.BillbeeIntegration;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Data;
 using Nop.Services.Events;
@@ -12,27 +13,8 @@ using Nop.Web.Framework.Menu;
 
 namespace Host;
 
-public class HostController(HostState state, IEventPublisher eventPublisher, IOrderService orderService) : Controller
+public class HostController(HostState state, IEventPublisher eventPublisher) : Controller
 {
-    /// <summary>
-    /// An order's details page with the widgets of AdminWidgetZones.OrderDetailsBlock of the active widget plug-ins.
-    /// </summary>
-    [HttpGet("Admin/Order/Edit/{id:int}")]
-    public async Task<IActionResult> OrderEdit(int id, [FromServices] BillbeeIntegrationPlugin plugin, [FromServices] WidgetSettings widgetSettings)
-    {
-        var order = await orderService.GetOrderByIdAsync(id);
-        if (order is null)
-            return NotFound();
-
-        var widgets = new List<Type>();
-        if (widgetSettings.ActiveWidgetSystemNames.Contains(PluginLog.SystemName)
-            && (await plugin.GetWidgetZonesAsync()).Contains(AdminWidgetZones.OrderDetailsBlock))
-            widgets.Add(plugin.GetWidgetViewComponent(AdminWidgetZones.OrderDetailsBlock));
-
-        ViewBag.Widgets = widgets;
-        return View("~/Views/Host/OrderEdit.cshtml", order);
-    }
-
     /// <summary>
     /// The system warnings page: publishes SystemWarningCreatedEvent and lists what the consumers add.
     /// </summary>
@@ -66,5 +48,35 @@ public class HostController(HostState state, IEventPublisher eventPublisher, IOr
     {
         await state.UninstallAsync(HttpContext.RequestServices);
         return Content("Uninstalled");
+    }
+}
+
+/// <summary>
+/// The host's order pages: the list the plug-in's admin pages return to, and an order's details page.
+/// </summary>
+[Area("Admin")]
+public class OrderController(IRepository<Order> orderRepository, IOrderService orderService) : Controller
+{
+    [HttpGet("Admin/Order/List")]
+    public async Task<IActionResult> List()
+        => View("~/Views/Host/OrderList.cshtml", await orderRepository.GetAllAsync(query => query.Where(order => !order.Deleted).OrderByDescending(order => order.Id)));
+
+    /// <summary>
+    /// An order's details page with the widgets of AdminWidgetZones.OrderDetailsBlock of the active widget plug-ins.
+    /// </summary>
+    [HttpGet("Admin/Order/Edit/{id:int}")]
+    public async Task<IActionResult> Edit(int id, [FromServices] BillbeeIntegrationPlugin plugin, [FromServices] WidgetSettings widgetSettings)
+    {
+        var order = await orderService.GetOrderByIdAsync(id);
+        if (order is null)
+            return NotFound();
+
+        var widgets = new List<Type>();
+        if (widgetSettings.ActiveWidgetSystemNames.Contains(PluginLog.SystemName)
+            && (await plugin.GetWidgetZonesAsync()).Contains(AdminWidgetZones.OrderDetailsBlock))
+            widgets.Add(plugin.GetWidgetViewComponent(AdminWidgetZones.OrderDetailsBlock));
+
+        ViewBag.Widgets = widgets;
+        return View("~/Views/Host/OrderEdit.cshtml", order);
     }
 }
