@@ -227,7 +227,7 @@ public static class BillbeeMappingHelper
         return result;
     }
 
-    private static readonly Regex StreetSplitLeadingNumber = new(@"^(?<street>[\d\-/.ºª]+\w[^\s]+)\s+(?<number>.+)$", RegexOptions.Compiled);
+    private static readonly Regex StreetSplitLeadingNumber = new(@"^(?<number>[\d\-/.ºª]+\w[^\s]+)\s+(?<street>.+)$", RegexOptions.Compiled);
     private static readonly Regex StreetSplitTrailingNumber = new(@"^(?<street>.+?)\s+(?<number>\d+\s*[a-zA-Z]?\s*[-/]?\s*[a-zA-Z]?)$", RegexOptions.Compiled);
 
     /// <summary>
