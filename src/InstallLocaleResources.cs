@@ -21,8 +21,6 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
         private const string LogPrefix = "Admin.MelveVo.BillbeeIntegration.Log.";
         //texts of the model factory
         private const string FactoryPrefix = "Plugins.Misc.MelveVo.BillbeeIntegration.Configuration.";
-        //the host's own text of the "all" choice of the log filters, which the model factory reads
-        private const string AllResourceName = "Admin.Common.All";
 
         #endregion
 
@@ -396,10 +394,6 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
             var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
 
             await localizationService.AddOrUpdateLocaleResourceAsync(GetResources());
-
-            //the host's own resource is only added where the host lacks it, and it stays on uninstall
-            if (await localizationService.GetResourceAsync(AllResourceName) == AllResourceName)
-                await localizationService.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { [AllResourceName] = "All" });
         }
 
         /// <summary>

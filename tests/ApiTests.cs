@@ -76,7 +76,7 @@ public class ApiTests(HostFixture host)
     }
 
     [Fact]
-    public async Task GetOrdersSendsIncludedOrdersSinceStartDateAndMarksThemSent()
+    public async Task GetOrdersSendsOrdersSinceStartDateAndMarksThemSent()
     {
         var order = await host.AddOrderAsync(o => o.OrderTotal = 17.30m);
         var older = await host.AddOrderAsync(o => o.CreatedOnUtc = order.CreatedOnUtc.AddDays(-2));

@@ -37,6 +37,8 @@ public class HostState(string connectionString, Assembly pluginAssembly)
 
         var languageId = await dataConnection.InsertWithInt32IdentityAsync(new Language { Name = "English", DisplayOrder = 1 });
         await dataConnection.InsertAsync(new Store { Name = "Host example store", Url = storeUrl, DefaultLanguageId = languageId });
+        //the host's own text the plug-in's log filters read
+        await dataConnection.InsertAsync(new LocaleStringResource { LanguageId = languageId, ResourceName = "Admin.Common.All", ResourceValue = "All" });
         var currencyId = await dataConnection.InsertWithInt32IdentityAsync(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1 });
         await dataConnection.InsertAsync(new Country { Name = "Germany", TwoLetterIsoCode = "DE" });
         await dataConnection.InsertAsync(new Customer { Username = "admin", Email = "admin@example.com" });
