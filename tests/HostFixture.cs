@@ -38,9 +38,9 @@ public class HostFixture : IAsyncLifetime
             WorkingDirectory = baseDir.Replace(Path.Combine("tests", "bin"), Path.Combine("stubs", "BillbeeRest", "bin"))
         });
 
-        //named as dotnet run names it, so the host's own pages are found; the store's URL is the real address (self-test)
+        //the store's URL is the real address (self-test)
         var url = $"http://127.0.0.1:{FreePort()}";
-        App = Program.Build(["--applicationName", "Host", "--urls", url, "--Host:Database", "App_Data/test.db", "--Host:BillbeeRestUrl", restUrl + "/api/v1/",
+        App = Program.Build(["--urls", url, "--Host:Database", "App_Data/test.db", "--Host:BillbeeRestUrl", restUrl + "/api/v1/",
             "--Host:TaskPollSeconds", "86400", "--seed", Path.Combine(baseDir, "seed.json")]);
         await Program.StartAsync(App);
         await App.StartAsync();
