@@ -71,18 +71,17 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
             await _eventPublisher.PublishAsync(new EntityUpdatedEvent<TEntity>(entity));
     }
 
-    public virtual async Task DeleteAsync(TEntity entity, bool publishEvent = true)
+    public virtual async Task DeleteAsync(TEntity entity)
     {
         ArgumentNullException.ThrowIfNull(entity);
 
         await _dataConnection.DeleteAsync(entity);
-        if (publishEvent)
-            await _eventPublisher.PublishAsync(new EntityDeletedEvent<TEntity>(entity));
+        await _eventPublisher.PublishAsync(new EntityDeletedEvent<TEntity>(entity));
     }
 
     public virtual async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)
         => await _dataConnection.GetTable<TEntity>().Where(predicate).DeleteAsync();
 
-    public virtual async Task TruncateAsync(bool resetIdentity = false)
-        => await _dataConnection.GetTable<TEntity>().TruncateAsync(resetIdentity);
+    public virtual async Task TruncateAsync()
+        => await _dataConnection.GetTable<TEntity>().TruncateAsync(false);
 }

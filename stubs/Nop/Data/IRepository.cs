@@ -26,7 +26,7 @@ public interface IRepository<TEntity> where TEntity : BaseEntity
 
     Task UpdateAsync(TEntity entity, bool publishEvent = true);
 
-    Task DeleteAsync(TEntity entity, bool publishEvent = true);
+    Task DeleteAsync(TEntity entity);
 
     /// <summary>
     /// Deletes the matching rows in one statement, without events.
@@ -34,5 +34,5 @@ public interface IRepository<TEntity> where TEntity : BaseEntity
     /// <returns>Number of deleted rows</returns>
     Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
 
-    Task TruncateAsync(bool resetIdentity = false);
+    Task TruncateAsync();
 }

@@ -38,9 +38,9 @@ public interface IProductService
 
     /// <summary>
     /// Stock of a product whose stock is managed per product: its quantity, or the sum over its warehouses
-    /// (less the reserved quantities unless told otherwise); 0 for other inventory methods.
+    /// less the reserved quantities; 0 for other inventory methods.
     /// </summary>
-    Task<int> GetTotalStockQuantityAsync(Product product, bool useReservedQuantity = true, int warehouseId = 0);
+    Task<int> GetTotalStockQuantityAsync(Product product);
 }
 
 public class ProductService(IProductAttributeParser productAttributeParser,
@@ -129,7 +129,7 @@ public class ProductService(IProductAttributeParser productAttributeParser,
         }
     }
 
-    public virtual async Task<int> GetTotalStockQuantityAsync(Product product, bool useReservedQuantity = true, int warehouseId = 0)
+    public virtual async Task<int> GetTotalStockQuantityAsync(Product product)
     {
         if (product.ManageInventoryMethod != ManageInventoryMethod.ManageStock)
             return 0;
@@ -138,7 +138,6 @@ public class ProductService(IProductAttributeParser productAttributeParser,
             return product.StockQuantity;
 
         return (await GetAllProductWarehouseInventoryRecordsAsync(product.Id))
-            .Where(pwi => warehouseId == 0 || pwi.WarehouseId == warehouseId)
-            .Sum(pwi => useReservedQuantity ? pwi.StockQuantity - pwi.ReservedQuantity : pwi.StockQuantity);
+            .Sum(pwi => pwi.StockQuantity - pwi.ReservedQuantity);
     }
 }

@@ -9,14 +9,14 @@ namespace Nop.Services.Common;
 public interface IGenericAttributeService
 {
     /// <summary>
-    /// The attribute of the entity (key group = the entity's class name) in the store, else the default value.
+    /// The attribute of the entity (key group = the entity's class name), else the default of the type.
     /// </summary>
-    Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
+    Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key);
 
     /// <summary>
     /// Stores the attribute; an empty value deletes it.
     /// </summary>
-    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
+    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value);
 }
 
 public class GenericAttributeService(IRepository<GenericAttribute> genericAttributeRepository) : IGenericAttributeService
@@ -29,19 +29,19 @@ public class GenericAttributeService(IRepository<GenericAttribute> genericAttrib
             .FirstOrDefault();
     }
 
-    public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default)
+    public virtual async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key)
     {
         ArgumentNullException.ThrowIfNull(entity);
-        var row = await GetRowAsync(entity, key, storeId);
+        var row = await GetRowAsync(entity, key, 0);
 
-        return row is not null && SettingValueConverter.TryParse(row.Value, typeof(TPropType), out var value) ? (TPropType)value : defaultValue;
+        return row is not null && SettingValueConverter.TryParse(row.Value, typeof(TPropType), out var value) ? (TPropType)value : default;
     }
 
-    public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
+    public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value)
     {
         ArgumentNullException.ThrowIfNull(entity);
         var text = SettingValueConverter.ToText(value);
-        var row = await GetRowAsync(entity, key, storeId);
+        var row = await GetRowAsync(entity, key, 0);
         if (row is null)
         {
             if (!string.IsNullOrEmpty(text))
@@ -51,7 +51,6 @@ public class GenericAttributeService(IRepository<GenericAttribute> genericAttrib
                     KeyGroup = entity.GetType().Name,
                     Key = key,
                     Value = text,
-                    StoreId = storeId,
                     CreatedOrUpdatedDateUTC = DateTime.UtcNow
                 });
         }

@@ -26,9 +26,9 @@ public interface ISettingService
     Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
 
     /// <summary>
-    /// Saves every property of the settings object for the store.
+    /// Saves every property of the settings object for all stores (store 0).
     /// </summary>
-    Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
+    Task SaveSettingAsync<T>(T settings) where T : ISettings, new();
 
     Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector,
         int storeId = 0, bool clearCache = true) where T : ISettings, new();
@@ -51,14 +51,14 @@ public interface ISettingService
     Task DeleteSettingAsync<T>() where T : ISettings, new();
 
     /// <summary>
-    /// Reads one setting by its name; with loadSharedValueIfNotFound the all-stores value stands in for a missing store value.
+    /// Reads one setting by its name for the store.
     /// </summary>
-    Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
+    Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0);
 
     /// <summary>
     /// Writes one setting by its name (stored lower-case).
     /// </summary>
-    Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
+    Task SetSettingAsync<T>(string key, T value, int storeId = 0);
 
     Task ClearCacheAsync();
 }
@@ -136,10 +136,10 @@ public class SettingService(IRepository<Setting> settingRepository, IStaticCache
         return settings;
     }
 
-    public virtual async Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new()
+    public virtual async Task SaveSettingAsync<T>(T settings) where T : ISettings, new()
     {
         foreach (var property in GetSettingProperties(typeof(T)))
-            await SetSettingRowAsync(GetKey(typeof(T), property.Name), SettingValueConverter.ToText(property.GetValue(settings)), storeId, false);
+            await SetSettingRowAsync(GetKey(typeof(T), property.Name), SettingValueConverter.ToText(property.GetValue(settings)), 0, false);
 
         await ClearCacheAsync();
     }
@@ -174,19 +174,18 @@ public class SettingService(IRepository<Setting> settingRepository, IStaticCache
         await ClearCacheAsync();
     }
 
-    public virtual async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false)
+    public virtual async Task<T> GetSettingByKeyAsync<T>(string key, T defaultValue = default, int storeId = 0)
     {
         if (string.IsNullOrEmpty(key) || !(await GetAllSettingsAsync()).TryGetValue(key.Trim().ToLowerInvariant(), out var entries))
             return defaultValue;
 
-        var entry = entries.FirstOrDefault(item => item.StoreId == storeId)
-            ?? (loadSharedValueIfNotFound ? entries.FirstOrDefault(item => item.StoreId == 0) : null);
+        var entry = entries.FirstOrDefault(item => item.StoreId == storeId);
 
         return entry is not null && SettingValueConverter.TryParse(entry.Value, typeof(T), out var value) ? (T)value : defaultValue;
     }
 
-    public virtual async Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true)
-        => await SetSettingRowAsync(key.Trim().ToLowerInvariant(), SettingValueConverter.ToText(value), storeId, clearCache);
+    public virtual async Task SetSettingAsync<T>(string key, T value, int storeId = 0)
+        => await SetSettingRowAsync(key.Trim().ToLowerInvariant(), SettingValueConverter.ToText(value), storeId, true);
 
     public virtual async Task ClearCacheAsync() => await staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 }

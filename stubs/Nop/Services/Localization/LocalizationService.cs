@@ -21,7 +21,7 @@ public interface ILocalizationService
     /// <summary>
     /// The resource "Enums.{enum type}.{value}", else the value's name split into words.
     /// </summary>
-    Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct, Enum;
+    Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct, Enum;
 
     /// <summary>
     /// The entity's property in the language (a LocalizedProperty row), else its own value.
@@ -30,14 +30,14 @@ public interface ILocalizationService
         int? languageId = null) where TEntity : BaseEntity;
 
     /// <summary>
-    /// Adds the resources (name, value) to the language, or to every language when none is given, replacing existing values.
+    /// Adds the resources (name, value) to every language, replacing existing values.
     /// </summary>
-    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
+    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
 
     /// <summary>
     /// Deletes the resources whose name starts with the prefix (case-insensitive).
     /// </summary>
-    Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+    Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
 }
 
 public class LocalizationService(IRepository<Language> languageRepository,
@@ -68,10 +68,10 @@ public class LocalizationService(IRepository<Language> languageRepository,
         return resource?.ResourceValue ?? (returnEmptyIfNotFound ? string.Empty : resourceKey);
     }
 
-    public virtual async Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct, Enum
+    public virtual async Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue) where TEnum : struct, Enum
     {
         var key = $"Enums.{typeof(TEnum)}.{enumValue}";
-        var text = await GetResourceAsync(key, languageId ?? await GetLanguageIdAsync(), true);
+        var text = await GetResourceAsync(key, await GetLanguageIdAsync(), true);
 
         return string.IsNullOrEmpty(text) ? Regex.Replace(enumValue.ToString(), "(?<=[a-z0-9])(?=[A-Z])", " ") : text;
     }
@@ -95,11 +95,9 @@ public class LocalizationService(IRepository<Language> languageRepository,
             : value;
     }
 
-    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
+    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources)
     {
-        var languageIds = languageId.HasValue
-            ? [languageId.Value]
-            : (await languageRepository.GetAllAsync()).Select(language => language.Id).ToList();
+        var languageIds = (await languageRepository.GetAllAsync()).Select(language => language.Id).ToList();
 
         foreach (var id in languageIds)
         {
@@ -124,13 +122,12 @@ public class LocalizationService(IRepository<Language> languageRepository,
         }
     }
 
-    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
+    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix)
     {
         var prefix = (resourceNamePrefix ?? string.Empty).Trim().ToLowerInvariant();
         if (prefix.Length == 0)
             return;
 
-        await resourceRepository.DeleteAsync(row => row.ResourceName.ToLower().StartsWith(prefix)
-            && (languageId == null || row.LanguageId == languageId));
+        await resourceRepository.DeleteAsync(row => row.ResourceName.ToLower().StartsWith(prefix));
     }
 }

@@ -5,7 +5,7 @@ namespace Nop.Services.Logging;
 
 public interface ILogger
 {
-    Task WarningAsync(string message, Exception exception = null);
+    Task WarningAsync(string message);
 
     Task ErrorAsync(string message, Exception exception = null);
 }
@@ -15,9 +15,9 @@ public interface ILogger
 /// </summary>
 public class Logger(ILogger<Logger> logger) : ILogger
 {
-    public virtual Task WarningAsync(string message, Exception exception = null)
+    public virtual Task WarningAsync(string message)
     {
-        logger.LogWarning(exception, "{Message}", message);
+        logger.LogWarning("{Message}", message);
         return Task.CompletedTask;
     }
 

@@ -27,16 +27,16 @@ public class NotifyData
 
 public interface INotificationService
 {
-    void SuccessNotification(string message, bool encode = true);
+    void SuccessNotification(string message);
 
-    void WarningNotification(string message, bool encode = true);
+    void WarningNotification(string message);
 
-    void ErrorNotification(string message, bool encode = true);
+    void ErrorNotification(string message);
 
     /// <summary>
     /// Shows the exception's message, and logs the exception.
     /// </summary>
-    Task ErrorNotificationAsync(Exception exception, bool logException = true);
+    Task ErrorNotificationAsync(Exception exception);
 }
 
 /// <summary>
@@ -61,19 +61,18 @@ public class NotificationService(IHttpContextAccessor httpContextAccessor,
         tempData[NotificationListKey] = JsonConvert.SerializeObject(messages);
     }
 
-    public virtual void SuccessNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Success, message, encode);
+    public virtual void SuccessNotification(string message) => PrepareTempData(NotifyType.Success, message, true);
 
-    public virtual void WarningNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Warning, message, encode);
+    public virtual void WarningNotification(string message) => PrepareTempData(NotifyType.Warning, message, true);
 
-    public virtual void ErrorNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Error, message, encode);
+    public virtual void ErrorNotification(string message) => PrepareTempData(NotifyType.Error, message, true);
 
-    public virtual async Task ErrorNotificationAsync(Exception exception, bool logException = true)
+    public virtual async Task ErrorNotificationAsync(Exception exception)
     {
         if (exception is null)
             return;
 
-        if (logException)
-            await logger.ErrorAsync(exception.Message, exception);
+        await logger.ErrorAsync(exception.Message, exception);
 
         ErrorNotification(exception.Message);
     }

@@ -26,12 +26,6 @@ public partial class Product : BaseEntity
     public int TaxCategoryId { get; set; }
     public bool IsTaxExempt { get; set; }
 
-    public ProductType ProductType
-    {
-        get => (ProductType)ProductTypeId;
-        set => ProductTypeId = (int)value;
-    }
-
     public ManageInventoryMethod ManageInventoryMethod
     {
         get => (ManageInventoryMethod)ManageInventoryMethodId;

@@ -22,12 +22,11 @@ public abstract partial record BaseSearchModel : BaseNopModel
     public int PageSize { get; set; } = DefaultGridPageSize;
 
     /// <summary>
-    /// Sets the first page and the page size of the grid
+    /// Sets the first page and the default page size of the grid
     /// </summary>
-    /// <param name="pageSize">Page size</param>
-    public void SetGridPageSize(int pageSize = DefaultGridPageSize)
+    public void SetGridPageSize()
     {
         Page = 1;
-        PageSize = pageSize;
+        PageSize = DefaultGridPageSize;
     }
 }

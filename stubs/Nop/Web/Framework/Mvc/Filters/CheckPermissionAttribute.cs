@@ -3,7 +3,7 @@ namespace Nop.Web.Framework.Mvc.Filters;
 
 /// <summary>
 /// Names the permission an action needs. The stand-in has no sign-in: every request is the host's admin, who holds
-/// every permission, so the attribute only records the permission and the request goes through.
+/// every permission, so the attribute checks nothing and the request goes through.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true, Inherited = true)]
 public class CheckPermissionAttribute : Attribute
@@ -14,11 +14,5 @@ public class CheckPermissionAttribute : Attribute
     /// <param name="permissions">System names of the permissions</param>
     public CheckPermissionAttribute(params string[] permissions)
     {
-        Permissions = permissions;
     }
-
-    /// <summary>
-    /// Gets the system names of the permissions
-    /// </summary>
-    public string[] Permissions { get; }
 }
