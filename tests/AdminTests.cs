@@ -137,15 +137,18 @@ public class AdminTests(HostFixture host)
     {
         var order = await host.AddOrderAsync();
         var old = await host.AddOrderAsync(o => o.CreatedOnUtc = new DateTime(2001, 1, 1));
-        await host.ApiAsync($"Action=AckOrder&OrderId={order.Id}");
-        await host.ApiAsync($"Action=SetOrderState&OrderId={order.Id}&NewStateId=4&TrackingCode=TRK-16");
+        await host.WithSettingsAsync(s => s.LogMode = IntegrationLogMode.All, async () =>
+        {
+            await host.ApiAsync($"Action=AckOrder&OrderId={order.Id}");
+            await host.ApiAsync($"Action=SetOrderState&OrderId={order.Id}&NewStateId=4&TrackingCode=TRK-16");
+        });
 
         var card = await host.Client.GetStringAsync($"Admin/Order/Edit/{order.Id}");
         Assert.Contains("Acknowledged by Billbee", card);
         Assert.Contains("Shipped (4)", card);
         Assert.Contains("TRK-16", card);
         Assert.Contains("Included in the export", card);
-        Assert.Contains("Log entries (", card);
+        Assert.Contains("Log entries (2)", card);
         Assert.Contains("Not included in the export: Placed before the export start date", await host.Client.GetStringAsync($"Admin/Order/Edit/{old.Id}"));
     }
 
