@@ -1,3 +1,5 @@
+using MelveVo.Plugin.Misc.BillbeeIntegration.Services;
+
 namespace MelveVo.Plugin.Misc.BillbeeIntegration.Controllers;
 
 public partial class BillbeeIntegrationLogController
@@ -8,14 +10,7 @@ public partial class BillbeeIntegrationLogController
     /// </summary>
     private static readonly string[] SearchActions =
     [
-        "GetOrders",
-        "GetOrder",
-        "AckOrder",
-        "SetOrderstate",
-        "GetProducts",
-        "GetProduct",
-        "SetStock",
-        "GetShippingProfiles",
+        .. BillbeeShopApiService.SupportedActions,
         BillbeeApiController.ApiActionUnknown,
         "GetApiAccounts",
         "FindTracking",

@@ -17,7 +17,7 @@ public class BillbeeShopApiService(
     IBillbeeStockService stockService,
     IStoreMappingService storeMappingService) : IBillbeeShopApiService
 {
-    private static readonly string[] SupportedActions =
+    internal static readonly string[] SupportedActions =
     [
         "GetOrders",
         "GetOrder",
