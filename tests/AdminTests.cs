@@ -161,9 +161,14 @@ public class AdminTests(HostFixture host)
         Assert.Contains("Confirmed (2)", preview);
         Assert.Contains("No - The order was placed before the export start date.", preview);
 
+        //placed before the start date, the order is sent again once flagged
         var mark = DateTime.UtcNow;
-        Assert.True((bool)JObject.Parse(await PostAsync("Admin/BillbeeIntegrationOrder/Resend", "orderId", order.Id.ToString()))["success"]);
-        Assert.True((await RowAsync(order)).ChangedOnUtc >= mark);
+        await host.WithSettingsAsync(s => s.ExportFromDateUtc = null, async () =>
+        {
+            Assert.Null(HostFixture.Find(await host.OrdersSinceAsync(mark), order));
+            Assert.True((bool)JObject.Parse(await PostAsync("Admin/BillbeeIntegrationOrder/Resend", "orderId", order.Id.ToString()))["success"]);
+            Assert.NotNull(HostFixture.Find(await host.OrdersSinceAsync(mark), order));
+        });
     }
 
     [Fact]

@@ -15,15 +15,6 @@ namespace BillbeeIntegration.Tests;
 [Collection(nameof(HostCollection))]
 public class ApiTests(HostFixture host)
 {
-    private async Task<JToken[]> OrdersSinceAsync(DateTime utc)
-    {
-        var (status, body) = await host.ApiAsync($"Action=GetOrders&PageSize=250&StartDate={Uri.EscapeDataString(utc.AddSeconds(-1).ToString("yyyy-MM-dd HH:mm:ss"))}");
-        Assert.Equal(200, status);
-        return JObject.Parse(body)["orders"]!.ToArray();
-    }
-
-    private static JToken Find(JToken[] orders, Order order) => orders.FirstOrDefault(o => (string)o["order_id"] == order.Id.ToString());
-
     private Task ClearCacheAsync(string key) => host.Use(async sp => { await sp.GetRequiredService<IStaticCacheManager>().RemoveAsync(new CacheKey(key)); return 0; });
 
     [Fact]
@@ -76,15 +67,21 @@ public class ApiTests(HostFixture host)
     }
 
     [Fact]
-    public async Task GetOrdersSendsOrdersSinceStartDateAndMarksThemSent()
+    public async Task GetOrdersSendsIncludedOrdersSinceStartDateLessTheOverlapAndMarksThemSent()
     {
         var order = await host.AddOrderAsync(o => o.OrderTotal = 17.30m);
         var older = await host.AddOrderAsync(o => o.CreatedOnUtc = order.CreatedOnUtc.AddDays(-2));
-        JToken[] orders = null;
-        await host.WithSettingsAsync(s => s.LogMode = IntegrationLogMode.All, async () => orders = await OrdersSinceAsync(order.CreatedOnUtc));
+        var inOverlap = await host.AddOrderAsync(o => o.CreatedOnUtc = order.CreatedOnUtc.AddMinutes(-100));
+        var cancelled = await host.AddOrderAsync(o => o.OrderStatusId = 40);
+        JObject orders = null;
+        await host.WithSettingsAsync(s => (s.LogMode, s.ExportFromDateUtc, s.ExportOrderStatusIds) = (IntegrationLogMode.All, null, "10,20,30"),
+            async () => orders = await host.OrdersSinceAsync(order.CreatedOnUtc));
 
-        Assert.Null(Find(orders, older));
-        var exported = Find(orders, order);
+        Assert.Null(HostFixture.Find(orders, older));
+        Assert.Null(HostFixture.Find(orders, cancelled));
+        Assert.NotNull(HostFixture.Find(orders, inOverlap));
+        Assert.Equal(orders["orders"]!.Count(), (int)orders["paging"]["totalCount"]);
+        var exported = HostFixture.Find(orders, order);
         Assert.Equal(("Lindenweg", "7b"), ((string)exported["invoice_address"]["street"], (string)exported["invoice_address"]["housenumber"]));
         Assert.Equal((4.90m, 2), ((decimal)exported["ship_cost"], (int)exported["order_status_id"]));
         var lines = exported["order_products"]!;

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using Host;
 using MelveVo.Plugin.Misc.BillbeeIntegration;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Orders;
@@ -107,6 +108,18 @@ public class HostFixture : IAsyncLifetime
         using var response = await Client.SendAsync(request);
         return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
+
+    /// <summary>
+    /// GetOrders as Billbee calls it, since a second before the time.
+    /// </summary>
+    public async Task<JObject> OrdersSinceAsync(DateTime utc)
+    {
+        var (status, body) = await ApiAsync($"Action=GetOrders&PageSize=250&StartDate={Uri.EscapeDataString(utc.AddSeconds(-1).ToString("yyyy-MM-dd HH:mm:ss"))}");
+        Assert.Equal(200, status);
+        return JObject.Parse(body);
+    }
+
+    public static JToken Find(JObject response, Order order) => response["orders"]!.FirstOrDefault(o => (string)o["order_id"] == order.Id.ToString());
 
     /// <summary>
     /// Request parameters by name, as the API hands them to the services.

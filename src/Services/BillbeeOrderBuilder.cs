@@ -179,16 +179,22 @@ public class BillbeeOrderBuilder
 
     public virtual async Task<IPagedList<Order>> SearchOrdersAsync(Store store, BillbeeIntegrationSettings settings, DateTime startDateUtc, int pageIndex, int pageSize)
     {
+        var fromUtc = startDateUtc.AddMinutes(-settings.StartDateOverlapMinutes);
+        var changedOrderIds = _orderSyncRepository.Table.Where(row => row.ChangedOnUtc >= fromUtc).Select(row => row.OrderId);
         var query = _orderRepository.Table.Where(order =>
             !order.Deleted &&
-            order.CreatedOnUtc >= startDateUtc &&
+            (order.CreatedOnUtc >= fromUtc || changedOrderIds.Contains(order.Id)) &&
             order.ShippingMethod != null &&
             order.ShippingMethod != string.Empty);
 
         if (!settings.AllStoresInOneConnection)
             query = query.Where(order => order.StoreId == store.Id);
 
-        return await query.OrderByDescending(order => order.CreatedOnUtc).ToPagedListAsync(pageIndex, pageSize);
+        var orders = (await query.OrderByDescending(order => order.CreatedOnUtc).ToListAsync())
+            .Where(order => Evaluate(order, settings).Success)
+            .ToList();
+
+        return new PagedList<Order>(orders, pageIndex, pageSize);
     }
 
     public virtual (bool Success, string Reason) Evaluate(Order order, BillbeeIntegrationSettings settings)

@@ -8,5 +8,13 @@ public class PagedList<T> : List<T>, IPagedList<T>
         TotalCount = totalCount;
     }
 
+    /// <summary>
+    /// The page pageIndex (counting from 0) of the whole list source.
+    /// </summary>
+    public PagedList(IList<T> source, int pageIndex, int pageSize)
+        : this(source.Skip(pageIndex * pageSize).Take(pageSize).ToList(), source.Count)
+    {
+    }
+
     public int TotalCount { get; }
 }
