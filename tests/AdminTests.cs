@@ -6,8 +6,6 @@ using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
-using Nop.Services.Orders;
-using Nop.Services.Shipping;
 
 namespace BillbeeIntegration.Tests;
 
@@ -51,12 +49,17 @@ public class AdminTests(HostFixture host)
         Assert.Contains(key, page);
         Assert.Contains("Unregistered (trial)", page);
         Assert.Contains((await host.Use(sp => Task.FromResult(sp.GetRequiredService<TestDataPlugin>().GetTrialPeriodEnd()))), page);
+        //the shop's payment methods of the host's configuration
+        Assert.Contains("PayPal Standard (Payments.PayPalStandard)", page);
 
         await host.WithSettingsAsync(_ => { }, async () =>
         {
             Assert.Contains("The key is not valid.", await PostAsync(Configure, "SecretKey", "short!", "MaxPageSize", "50", "save", "save"));
-            Assert.Contains("The settings were saved.", await PostAsync(Configure, "SecretKey", key, "MaxPageSize", "77", "save", "save"));
+            Assert.Contains("The settings were saved.", await PostAsync(Configure, "Enabled", "true", "SecretKey", key, "MaxPageSize", "77",
+                "PaymentMappings[0].SystemName", "Payments.CheckMoneyOrder", "PaymentMappings[0].TypeId", "3", "save", "save"));
             Assert.Equal(77, (await host.SettingsAsync()).MaxPageSize);
+            var order = await host.AddOrderAsync();
+            Assert.Equal(3, (int)JObject.Parse((await host.ApiAsync($"Action=GetOrder&OrderId={order.Id}")).Body)["payment_method"]);
             Assert.Contains("A new key was generated.", await PostAsync(Configure, "SecretKey", key, "MaxPageSize", "50", "generatekey", "generatekey"));
             Assert.Matches(BillbeeIntegrationDefaults.SecretKeyPattern, (await host.SettingsAsync()).SecretKey);
             Assert.NotEqual(key, (await host.SettingsAsync()).SecretKey);
@@ -197,21 +200,17 @@ public class AdminTests(HostFixture host)
     [InlineData(true)]
     public async Task ChangesOutsideThePluginMarkTheOrderChangedItsOwnDoNot(bool shipment)
     {
-        var order = await host.AddOrderAsync(o => o.CreatedOnUtc = DateTime.UtcNow.AddMinutes(-5));
+        var order = await host.AddOrderAsync(o => o.CreatedOnUtc = DateTime.UtcNow.AddDays(-1));
         var mark = DateTime.UtcNow;
-        Assert.Equal(200, (await host.ApiAsync($"Action=SetOrderState&OrderId={order.Id}&NewStateId={(shipment ? 4 : 3)}")).Status);
-        Assert.True((await RowAsync(order)).ChangedOnUtc < mark);
-
-        await host.Use(async sp =>
+        await host.WithSettingsAsync(s => s.ExportFromDateUtc = null, async () =>
         {
-            if (shipment)
-                await sp.GetRequiredService<IShipmentService>().InsertShipmentAsync(new Shipment { OrderId = order.Id, CreatedOnUtc = DateTime.UtcNow });
-            else
-                await sp.GetRequiredService<IOrderService>().UpdateOrderAsync(await sp.GetRequiredService<IOrderService>().GetOrderByIdAsync(order.Id));
-            return 0;
-        });
+            Assert.Equal(200, (await host.ApiAsync($"Action=SetOrderState&OrderId={order.Id}&NewStateId={(shipment ? 4 : 3)}")).Status);
+            Assert.Null(HostFixture.Find(await host.OrdersSinceAsync(mark), order));
 
-        Assert.True((await RowAsync(order)).ChangedOnUtc >= mark);
+            //the host's own edit on the order's page
+            await PostAsync($"Admin/Order/Edit/{order.Id}", shipment ? "trackingNumber" : "orderStatus", shipment ? "HOST-1" : "Cancelled");
+            Assert.NotNull(HostFixture.Find(await host.OrdersSinceAsync(mark), order));
+        });
     }
 
     [Fact]

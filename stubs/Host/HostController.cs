@@ -4,9 +4,11 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.ScheduleTasks;
+using Nop.Core.Domain.Shipping;
 using Nop.Data;
 using Nop.Services.Events;
 using Nop.Services.Orders;
+using Nop.Services.Shipping;
 using Nop.Web.Areas.Admin.Models.Common;
 using Nop.Web.Framework.Infrastructure;
 using Nop.Web.Framework.Menu;
@@ -52,7 +54,7 @@ public class HostController(HostState state, IEventPublisher eventPublisher) : C
 }
 
 /// <summary>
-/// The host's order pages: the list the plug-in's admin pages return to, and an order's details page.
+/// The host's order pages: the list the plug-in's admin pages return to, and an order's details page with its edit.
 /// </summary>
 [Area("Admin")]
 public class OrderController(IRepository<Order> orderRepository, IOrderService orderService) : Controller
@@ -78,5 +80,27 @@ public class OrderController(IRepository<Order> orderRepository, IOrderService o
 
         ViewBag.Widgets = widgets;
         return View("~/Views/Host/OrderEdit.cshtml", order);
+    }
+
+    /// <summary>
+    /// The host's own plain edit of an order: a new order status, and a shipment with a tracking number.
+    /// </summary>
+    [HttpPost("Admin/Order/Edit/{id:int}")]
+    public async Task<IActionResult> Edit(int id, OrderStatus? orderStatus, string trackingNumber, [FromServices] IShipmentService shipmentService)
+    {
+        var order = await orderService.GetOrderByIdAsync(id);
+        if (order is null)
+            return NotFound();
+
+        if (orderStatus is { } status && status != order.OrderStatus)
+        {
+            order.OrderStatus = status;
+            await orderService.UpdateOrderAsync(order);
+        }
+
+        if (!string.IsNullOrWhiteSpace(trackingNumber))
+            await shipmentService.InsertShipmentAsync(new Shipment { OrderId = id, TrackingNumber = trackingNumber.Trim(), CreatedOnUtc = DateTime.UtcNow });
+
+        return Redirect($"/Admin/Order/Edit/{id}");
     }
 }
