@@ -132,9 +132,9 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
                 ("State.ShipmentCreated", "Billbee: shipment {0} created."),
                 ("Tracking.Assigned", "Billbee: tracking number {0} ({1}) assigned."),
                 ("Reason.ShippingStatusDelivered", "the order is already delivered"),
-                ("Reason.OrderStatusClosed", "the order is cancelled or pending"),
+                ("Reason.OrderStatusClosed", "the order is cancelled"),
                 ("ApplyResult.AlreadyDelivered", "Order already delivered, nothing changed"),
-                ("ApplyResult.ClosedOrder", "Order is cancelled or pending, nothing changed"),
+                ("ApplyResult.ClosedOrder", "Order is cancelled, nothing changed"),
                 ("ApplyResult.ShipmentsMarkedShipped", "shipment(s) marked as shipped"),
                 ("ApplyResult.TrackingApplied", "; tracking number applied"),
                 ("ApplyResult.ShipmentsMarkedDelivered", "shipment(s) marked as delivered"),
@@ -188,8 +188,6 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
             add(FactoryPrefix,
                 ("LastRequest.Never", "Billbee has not called the shop yet"),
                 ("LastRequestFormat", "{0} ({1})"),
-                //the factory offers this text as the first payment type choice (no fixed mapping)
-                ("StockWarehouseAllMappedWarehouses", "Automatic"),
                 ("StockWarehouseNotPinned", "All warehouses of the product"));
 
             //reasons of the order card, read under the order builder's reason codes
@@ -202,7 +200,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
 
             //names of the order builder's extra order lines
             add(BillbeeIntegrationDefaults.ResourcePrefix,
-                ("shipping", "Shipping"),
+                ("checkoutAttributes", "Checkout attributes"),
                 ("subtotalDiscount", "Subtotal discount"),
                 ("paymentFee", "Payment fee"),
                 ("orderDiscount", "Order discount"),

@@ -89,6 +89,13 @@ public class ApiTests(HostFixture host)
         Assert.Contains(lines, line => (decimal)line["unit_price"] == 0.50m && (decimal)line["tax_rate"] == 0m);
         Assert.True(Assert.Single(await host.RowsAsync<BillbeeOrderSync>(r => r.OrderId == order.Id)) is { SentCount: 1, FirstSentOnUtc: not null });
         Assert.Contains(await host.RowsAsync<BillbeeLog>(l => l.OrderId == order.Id), l => l.LogLevel == BillbeeLogLevel.Warning && l.Message.Contains("Rounding 0.50"));
+
+        //an order sent for the first time is not changed by that: a later poll past its creation leaves it out
+        await host.WithSettingsAsync(s => s.ExportFromDateUtc = null, async () =>
+        {
+            Assert.NotNull(HostFixture.Find(await host.OrdersSinceAsync(older.CreatedOnUtc), older));
+            Assert.Null(HostFixture.Find(await host.OrdersSinceAsync(DateTime.UtcNow), older));
+        });
     }
 
     [Fact]
@@ -124,7 +131,8 @@ public class ApiTests(HostFixture host)
     [Fact]
     public async Task SetOrderStateShipsWithTheTrackingNumber()
     {
-        var order = await host.AddOrderAsync();
+        //a pending order (unpaid, e.g. paid by invoice) can be shipped
+        var order = await host.AddOrderAsync(o => o.OrderStatusId = 10);
 
         Assert.Equal(200, (await host.ApiAsync($"Action=SetOrderState&OrderId={order.Id}&NewStateId=4&TrackingCode=TRK-8&ShippingCarrier=DHL")).Status);
 

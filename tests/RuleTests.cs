@@ -225,7 +225,7 @@ public class RuleTests(HostFixture host)
     [Theory]
     [InlineData("{\"email\":\"eva@example.com\",\"order_id\":\"5\"}", "\"email\"|\"order_id\":\"5\"", "eva@example.com")]
     [InlineData("{\"phone1\":\"+49 221 555\",\"ship_cost\":4.9}", "\"phone1\"|\"ship_cost\":4.9", "+49 221 555")]
-    [InlineData("{\"invoice_address\":{\"firstname\":\"Eva\",\"lastname\":\"Kowalski\",\"company\":\"Kowa GmbH\",\"country_code\":\"DE\"}}", "\"lastname\"|\"country_code\":\"DE\"", "Eva|Kowalski|Kowa GmbH")]
+    [InlineData("{\"invoice_address\":{\"firstname\":\"Eva\",\"lastname\":\"Kowalski\",\"company\":\"Kowa, Nowak GmbH\",\"country_code\":\"DE\"}}", "\"lastname\"|\"country_code\":\"DE\"", "Eva|Kowalski|Nowak GmbH")]
     [InlineData("{\"street\":\"Lindenweg\",\"housenumber\":\"7b\",\"address2\":\"Hof\",\"postcode\":\"50667\",\"city\":\"Köln\"}", "\"city\"", "Lindenweg|7b|Hof|50667|Köln")]
     [InlineData("{\"nick_name\":\"eva77\",\"vat_id\":\"DE123\",\"order_history\":[{\"comment\":\"ring twice\"}]}", "\"order_history\"", "eva77|DE123|ring twice")]
     public void RedactionMasksPersonalDataAndKeepsTheRest(string text, string kept, string masked)

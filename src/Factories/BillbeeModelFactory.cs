@@ -235,7 +235,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
 
         model.AvailablePaymentTypes.Insert(0, new SelectListItem
         {
-            Text = await GetLocaleValueAsync("Plugins.Misc.MelveVo.BillbeeIntegration.Configuration.StockWarehouseAllMappedWarehouses"),
+            Text = await GetLocaleValueAsync("Admin.MelveVo.Plugin.Misc.BillbeeIntegration.Configure.PaymentTypeAuto"),
             Value = "0",
         });
 

@@ -27,7 +27,7 @@ public static class BillbeeLogRedactor
         "email|phone1|firstname|lastname|street|housenumber|address2|postcode|city|company|nick_name|vat_id|comment";
 
     private static readonly Regex JsonRedactedProperty = new(
-        @"""(?<key>" + RedactedPropertyPattern + @")""\s*:\s*[^,\}\]]+",
+        @"""(?<key>" + RedactedPropertyPattern + @")""\s*:\s*(?:""(?:[^""\\]|\\.)*""|[^,\}\]]+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public static string Redact(string? text)

@@ -401,9 +401,9 @@ public class BillbeeOrderBuilder
                 .Select(group => group.Key)
                 .FirstOrDefault();
 
-            var calculatedShippingInclTax = order.OrderSubtotalInclTax - orderItems.Sum(orderItem => orderItem.PriceInclTax);
-            if (calculatedShippingInclTax >= 0.01M)
-                await AddLineAsync("shipping", ConvertAmount(calculatedShippingInclTax), dominantTaxRate);
+            var checkoutAttributesInclTax = order.OrderSubtotalInclTax - orderItems.Sum(orderItem => orderItem.PriceInclTax);
+            if (checkoutAttributesInclTax >= 0.01M)
+                await AddLineAsync("checkoutAttributes", ConvertAmount(checkoutAttributesInclTax), dominantTaxRate);
 
             if (order.OrderSubTotalDiscountInclTax > decimal.Zero)
                 await AddLineAsync("subtotalDiscount", -ConvertAmount(order.OrderSubTotalDiscountInclTax), dominantTaxRate);

@@ -256,7 +256,7 @@ public class BillbeeOrderStateService(
             return await GetResourceAsync("ApplyResult.AlreadyDelivered");
         }
 
-        if (order.OrderStatus is OrderStatus.Cancelled or OrderStatus.Pending)
+        if (order.OrderStatus is OrderStatus.Cancelled)
         {
             await AddIgnoredNoteAsync(order.Id, stateName,
                 await GetResourceAsync("Reason.OrderStatusClosed"));

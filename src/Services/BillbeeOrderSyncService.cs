@@ -180,8 +180,8 @@ public class BillbeeOrderSyncService : IBillbeeOrderSyncService
                 .Set(row => row.SentCount, row => row.SentCount + 1)
                 .UpdateAsync();
 
-        //rows that did not exist before are created as sent; a later change to that specific order
-        //re-dirties its row again, setting the actual change timestamp then
+        //rows that did not exist before are created as sent, not changed; a later change to that specific
+        //order re-dirties its row again, setting the actual change timestamp then
         var utcNowMarker = DateTime.UtcNow;
         foreach (var order in orders.Where(order => !existingIds.Contains(order.Id)))
             await _orderSyncRepository.InsertAsync(new BillbeeOrderSync
@@ -191,8 +191,8 @@ public class BillbeeOrderSyncService : IBillbeeOrderSyncService
                 FirstSentOnUtc = utcNow,
                 LastSentOnUtc = utcNow,
                 SentCount = 1,
-                //ChangedOnUtc takes the later of now and the order's creation time
-                ChangedOnUtc = utcNowMarker > order.CreatedOnUtc ? utcNowMarker : order.CreatedOnUtc,
+                //ChangedOnUtc is the order's creation time, as for rows created on demand
+                ChangedOnUtc = order.CreatedOnUtc,
                 CreatedOnUtc = utcNowMarker
             }, false);
     }

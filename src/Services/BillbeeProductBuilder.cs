@@ -392,7 +392,7 @@ public class BillbeeProductBuilder
         if (!_measuresLoaded)
         {
             _weightMeasure = await _measureService.GetMeasureWeightBySystemKeywordAsync("kg");
-            _dimensionMeasure = await _measureService.GetMeasureDimensionBySystemKeywordAsync("meter(s)");
+            _dimensionMeasure = await _measureService.GetMeasureDimensionBySystemKeywordAsync("meters");
             _measuresLoaded = true;
         }
 
