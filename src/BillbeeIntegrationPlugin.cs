@@ -143,7 +143,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
                 ExportProductDescriptions = true,
                 StockSyncEnabled = false,
                 StockWarehouseId = 0,
-                RestApiKey = string.Empty,
+                RestApiKey = BillbeeIntegrationDefaults.DefaultRestApiKey,
                 RestUserName = string.Empty,
                 RestApiPassword = string.Empty,
                 UseRestTrackingLookup = false,
@@ -151,7 +151,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
                 LogRetentionDays = 30,
                 showDebugInfo = false,
                 SerialNumber = string.Empty,
-                Version = 100
+                Version = PluginLog.ReleaseVersion
             });
 
             //activate the widget
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
             var settingService = EngineContext.Current.Resolve<ISettingService>();
             var settings = await settingService.LoadSettingAsync<BillbeeIntegrationSettings>();
 
-            var isOlderVersion = settings.Version < 100;
+            var isOlderVersion = settings.Version < PluginLog.ReleaseVersion;
 
             //locales
             await InstallLocaleResources.UpdateAsync(isOlderVersion);
@@ -225,7 +225,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
             //settings reflecting the version number
             if (isOlderVersion)
             {
-                settings.Version = 100;
+                settings.Version = PluginLog.ReleaseVersion;
                 await settingService.SaveSettingAsync(settings, x => x.Version);
                 await settingService.ClearCacheAsync();
             }

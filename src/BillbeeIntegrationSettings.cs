@@ -25,7 +25,7 @@ public class BillbeeIntegrationSettings : ISettings
     public string DeliverySourceCountryCode { get; set; }
     public string PaymentMethodMapping { get; set; }
     public int StartDateOverlapMinutes { get; set; } = 120;
-    public int MaxPageSize { get; set; } = 100;
+    public int MaxPageSize { get; set; } = BillbeeIntegrationDefaults.DefaultPageSize;
 
     // Status mapping
     public int StateForPending { get; set; } = 1;
@@ -34,7 +34,7 @@ public class BillbeeIntegrationSettings : ISettings
     public int StateForShipped { get; set; } = 4;
     public int StateForComplete { get; set; } = 7;
     public int StateForCancelled { get; set; } = 8;
-    public int DefaultPaymentTypeId { get; set; } = 22;
+    public int DefaultPaymentTypeId { get; set; } = BillbeeIntegrationDefaults.DefaultPaymentTypeId;
 
     // Inbound state writeback
     public bool ApplyOrderStates { get; set; } = true;

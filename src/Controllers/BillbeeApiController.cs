@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration.Controllers;
 [IgnoreAntiforgeryToken]
 public partial class BillbeeApiController : BasePluginController
 {
-    private const long MaxRequestBodyBytes = 65536;
+    private const long MaxRequestBodyBytes = BillbeeIntegrationDefaults.MaxRequestBodyLength;
     private const int AuthFailureLogCacheMinutes = 1;
     private const int EndpointReachedCacheMinutes = 1;
 

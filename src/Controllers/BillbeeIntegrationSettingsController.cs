@@ -17,6 +17,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Services.Security;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -65,7 +66,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
         if ((storeScope == 0 || model.SecretKey_OverrideForStore) && !_isValidSecretKey(secret))
             ModelState.AddModelError(nameof(model.SecretKey), await _t("Admin.Configuration.SecretKey.Invalid"));
 
-        if ((storeScope == 0 || model.MaxPageSize_OverrideForStore) && (model.MaxPageSize < 1 || model.MaxPageSize > 250))
+        if ((storeScope == 0 || model.MaxPageSize_OverrideForStore) && (model.MaxPageSize < 1 || model.MaxPageSize > BillbeeIntegrationDefaults.MaxPageSizeLimit))
             ModelState.AddModelError(nameof(model.MaxPageSize), await _t("Admin.Configuration.MaxPageSize.Range"));
 
         if ((storeScope == 0 || model.StartDateOverlapMinutes_OverrideForStore) && (model.StartDateOverlapMinutes < 0 || model.StartDateOverlapMinutes > 1440))
@@ -112,7 +113,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
         var deliverySourceCountry = model.DeliverySourceCountryCode?.Trim().ToUpperInvariant() ?? string.Empty;
         settings.DeliverySourceCountryCode = Regex.IsMatch(deliverySourceCountry, @"^[A-Z]{2}$")?deliverySourceCountry : string.Empty;
         settings.StartDateOverlapMinutes = Math.Clamp(model.StartDateOverlapMinutes, 0, 1440);
-        settings.MaxPageSize = Math.Clamp(model.MaxPageSize, 1, 250);
+        settings.MaxPageSize = Math.Clamp(model.MaxPageSize, 1, BillbeeIntegrationDefaults.MaxPageSizeLimit);
         settings.StateForPending = _parseOrderState(model.StateForPending, BillbeeOrderState.Ordered);
         settings.StateForProcessing = _parseOrderState(model.StateForProcessing, BillbeeOrderState.Confirmed);
         settings.StateForPaid = _parseOrderState(model.StateForPaid, BillbeeOrderState.Paid);
@@ -128,7 +129,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
                     .Select(row => (row.SystemName, row.TypeId)));
         }
 
-        settings.DefaultPaymentTypeId = BillbeeMappingHelper.PaymentTypes.Any(type => type.Id == model.DefaultPaymentTypeId) ? model.DefaultPaymentTypeId : 22;
+        settings.DefaultPaymentTypeId = BillbeeMappingHelper.PaymentTypes.Any(type => type.Id == model.DefaultPaymentTypeId) ? model.DefaultPaymentTypeId : BillbeeIntegrationDefaults.DefaultPaymentTypeId;
         settings.ApplyOrderStates = model.ApplyOrderStates;
 
         if (model.StateActions?.Any() == true)
@@ -248,7 +249,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
                 "Authorization",
                 BillbeeKeyAuthenticator.BuildBasicAuth(settings.BasicAuthUserName, settings.BasicAuthPassword));
 
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(BillbeeIntegrationDefaults.SelfTestTimeoutSeconds));
         try
         {
             using var response = await client.SendAsync(request, cts.Token);
@@ -257,7 +258,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
         }
         catch (OperationCanceledException)
         {
-            return (0, null, $"timed out after 15s");
+            return (0, null, $"timed out after {BillbeeIntegrationDefaults.SelfTestTimeoutSeconds}s");
         }
         catch (HttpRequestException ex)
         {
@@ -267,7 +268,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
 
 
 
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
@@ -279,7 +280,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure(ConfigurationModel model)
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
@@ -299,7 +300,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
 
     [HttpPost, ActionName("Configure")]
     [FormValueRequired("generatekey")]
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> GenerateKey(ConfigurationModel model)
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
@@ -308,7 +309,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
 
         var settings = await _settingService.LoadSettingAsync<BillbeeIntegrationSettings>(storeScope);
 
-        settings.SecretKey = BillbeeKeyAuthenticator.GenerateSecret(32);
+        settings.SecretKey = BillbeeKeyAuthenticator.GenerateSecret(BillbeeIntegrationDefaults.SecretKeyLength);
         await _settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SecretKey, true, storeScope, false);
         await _clearSettingsCacheAsync();
 
@@ -318,7 +319,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
 
     [HttpPost, ActionName("Configure")]
     [FormValueRequired("testrestconnection")]
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> TestRestConnection(ConfigurationModel model)
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
@@ -354,7 +355,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
     // Probes the export endpoint as Billbee would: a GET with a valid key must return the order count
     // (startDate = yesterday), the same request with an invalid key must be rejected with 401.
     [HttpPost]
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> SelfTest()
     {
         try
@@ -422,7 +423,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> RestoreDefaultResources()
     {
         try
@@ -439,7 +440,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public IActionResult ClearLogFile()
     {
         _logger.ClearLogFile();
@@ -447,7 +448,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
         return _configureRedirect();
     }
 
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> GetLogFile()
     {
         var bytes = await _logger.ReadAllBytesAsync();
@@ -459,7 +460,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
     }
 
 
-    [CheckPermission("Configuration.ManageSettings")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> ExtendTrial()
     {
         if (await _test.RenewTrialPeriodAsync())

@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration.Services
                     DurationMs = durationMs,
                     IpAddress = CommonHelper.EnsureMaximumLength(ipAddress, 64),
                     Message = CommonHelper.EnsureMaximumLength(message, 1000),
-                    Details = CommonHelper.EnsureMaximumLength(details, 20000),
+                    Details = CommonHelper.EnsureMaximumLength(details, BillbeeIntegrationDefaults.MaxLoggedDetailsLength),
                     CreatedOnUtc = DateTime.UtcNow
                 }, false);
             }

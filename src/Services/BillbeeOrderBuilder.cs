@@ -313,8 +313,8 @@ public class BillbeeOrderBuilder
         }
 
         var shippingProfile = order.ShippingMethod?.Trim();
-        if (!string.IsNullOrEmpty(shippingProfile) && shippingProfile.Length > 100)
-            shippingProfile = shippingProfile[..100];
+        if (!string.IsNullOrEmpty(shippingProfile) && shippingProfile.Length > BillbeeIntegrationDefaults.MaxShippingProfileLength)
+            shippingProfile = shippingProfile[..BillbeeIntegrationDefaults.MaxShippingProfileLength];
 
         var model = new BillbeeOrder
         {
@@ -469,7 +469,7 @@ public class BillbeeOrderBuilder
 
     public virtual async Task<IList<BillbeeShippingProfile>> GetShippingProfilesAsync(Store store, BillbeeIntegrationSettings settings)
     {
-        var sinceUtc = DateTime.UtcNow.AddDays(-180);
+        var sinceUtc = DateTime.UtcNow.AddDays(-BillbeeIntegrationDefaults.ShippingProfileDays);
 
         var names = new List<string>();
         var allShippingMethods = await _shippingMethodsService.GetAllShippingMethodsAsync();
@@ -481,13 +481,13 @@ public class BillbeeOrderBuilder
         if (!settings.AllStoresInOneConnection)
             query = query.Where(order => order.StoreId == store.Id);
 
-        var storeShipping = await query.Select(order => order.ShippingMethod).Distinct().Take(100).ToListAsync();
+        var storeShipping = await query.Select(order => order.ShippingMethod).Distinct().Take(BillbeeIntegrationDefaults.ShippingProfileMaxFromOrders).ToListAsync();
         names.AddRange(storeShipping);
 
         return names
             .Where(name => !string.IsNullOrWhiteSpace(name))
             .Select(name => name.Trim())
-            .Select(name => name.Length > 100 ? name[..100] : name)
+            .Select(name => name.Length > BillbeeIntegrationDefaults.MaxShippingProfileLength ? name[..BillbeeIntegrationDefaults.MaxShippingProfileLength] : name)
             .Distinct(StringComparer.InvariantCultureIgnoreCase)
             .Select(name => new BillbeeShippingProfile { Id = name, Name = name })
             .ToList();

@@ -560,7 +560,7 @@ public class BillbeeOrderStateService(
     public virtual async Task<int> ProcessPendingTrackingAsync()
     {
         var processed = 0;
-        var expiredBeforeUtc = DateTime.UtcNow.AddHours(-24);
+        var expiredBeforeUtc = DateTime.UtcNow.AddHours(-BillbeeIntegrationDefaults.TrackingLookupHours);
         var stores = await _storeService.GetAllStoresAsync();
         var storeSettings = new Dictionary<int, BillbeeIntegrationSettings>();
         foreach (var store in stores)
@@ -571,7 +571,7 @@ public class BillbeeOrderStateService(
 
         foreach (var store in stores)
         {
-            if (processed >= 50)
+            if (processed >= BillbeeIntegrationDefaults.TrackingLookupBatchSize)
                 break;
 
             //stores without an own lookup configuration use the shared connection
@@ -580,7 +580,7 @@ public class BillbeeOrderStateService(
                 settings = sharedSettings;
             var lookUp = UseLookup(settings);
 
-            foreach (var row in await _orderSyncService.GetTrackingPendingAsync(store.Id, 50 - processed))
+            foreach (var row in await _orderSyncService.GetTrackingPendingAsync(store.Id, BillbeeIntegrationDefaults.TrackingLookupBatchSize - processed))
             {
                 processed++;
                 var order = await _orderService.GetOrderByIdAsync(row.OrderId);

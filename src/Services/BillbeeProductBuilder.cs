@@ -356,7 +356,7 @@ public class BillbeeProductBuilder
                 languageId);
         }
 
-        var pictures = await _pictureService.GetPicturesByProductIdAsync(product.Id, 10);
+        var pictures = await _pictureService.GetPicturesByProductIdAsync(product.Id, BillbeeIntegrationDefaults.MaxProductImages);
 
         for (var index = 0; index < pictures.Count; index++)
         {

@@ -11,7 +11,7 @@ public partial class BillbeeRestClient
     /// </summary>
     public virtual async Task<(IList<BillbeeShopAccount> Items, string Error)> GetShopAccountsAsync(BillbeeIntegrationSettings settings, int storeId)
     {
-        var response = await GetAsync(settings, storeId, "GetApiAccounts", "ShopAccounts", 30, false);
+        var response = await GetAsync(settings, storeId, "GetApiAccounts", "ShopAccounts", BillbeeIntegrationDefaults.RestTimeoutSeconds, false);
 
         if (response.StatusCode is < 200 or >= 300)
         {
@@ -43,7 +43,7 @@ public partial class BillbeeRestClient
     {
         ArgumentNullException.ThrowIfNull(order);
 
-        var timeout = inRequest ? 8 : 30;
+        var timeout = inRequest ? BillbeeIntegrationDefaults.RestTimeoutInRequestSeconds : BillbeeIntegrationDefaults.RestTimeoutSeconds;
 
         var candidates = new List<string>();
         if (!string.IsNullOrWhiteSpace(order.CustomOrderNumber))

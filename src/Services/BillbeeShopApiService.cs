@@ -76,7 +76,7 @@ public class BillbeeShopApiService(
         var startDateText = getParameter("startdate");
         DateTime startDateUtc;
         if (string.IsNullOrWhiteSpace(startDateText))
-            startDateUtc = DateTime.UtcNow.AddDays(-30);
+            startDateUtc = DateTime.UtcNow.AddDays(-BillbeeIntegrationDefaults.DefaultStartDateDays);
         else if (!BillbeeMappingHelper.TryParseUtcDate(startDateText, out startDateUtc))
             return BillbeeActionResult.Error(400, "Invalid Billbee startdate.", BillbeeLogLevel.Warning);
 
@@ -217,10 +217,10 @@ public class BillbeeShopApiService(
 
     protected static int GetPageSize(string value, BillbeeIntegrationSettings settings)
     {
-        var maxPageSize = Math.Clamp(settings.MaxPageSize, 1, 250);
+        var maxPageSize = Math.Clamp(settings.MaxPageSize, 1, BillbeeIntegrationDefaults.MaxPageSizeLimit);
         var pageSize = int.TryParse(value?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) && parsed > 0
             ? parsed
-            : 100;
+            : BillbeeIntegrationDefaults.DefaultPageSize;
 
         return Math.Min(pageSize, maxPageSize);
     }
