@@ -50,20 +50,19 @@ public class OrderEventConsumer : IConsumer<EntityUpdatedEvent<Order>>,
         var showDebugInfo = false;
         try
         {
-            var storeIdValue = storeId;
-            if (storeIdValue == 0)
+            if (storeId == 0)
             {
                 var order = await _orderService.GetOrderByIdAsync(orderId);
                 if (order is null)
                     return;
-                storeIdValue = order.StoreId;
+                storeId = order.StoreId;
             }
 
-            var settings = await _settingService.LoadSettingAsync<BillbeeIntegrationSettings>(storeIdValue);
+            var settings = await _settingService.LoadSettingAsync<BillbeeIntegrationSettings>(storeId);
             showDebugInfo = settings.showDebugInfo;
             if (!settings.Enabled)
                 return;
-            await _orderSyncService.TouchAsync(orderId, storeIdValue);
+            await _orderSyncService.TouchAsync(orderId, storeId);
         }
         catch (Exception ex)
         {

@@ -85,10 +85,8 @@ public partial class BillbeeApiController : BasePluginController
 
         string userAgent = Request.Headers.UserAgent.ToString();
         var isSelfTest = string.Equals(userAgent, ApiSelfTestUserAgent, StringComparison.Ordinal);
-        string queryApiKey = Request.Query[ApiKeyParamName].ToString();
-        var apiKey = queryApiKey;
-        string queryAction = Request.Query[ActionParamName].ToString();
-        var action = queryAction;
+        var apiKey = Request.Query[ApiKeyParamName].ToString();
+        var action = Request.Query[ActionParamName].ToString();
         IFormCollection form = null;
         if (string.IsNullOrEmpty(apiKey) && Request.HasFormContentType)
         {
@@ -97,12 +95,10 @@ public partial class BillbeeApiController : BasePluginController
                 return ContentResult(StatusCodes.Status413PayloadTooLarge, ApiMessageTooLarge);
 
             form = parsedForm;
-            var formKey = form?[ApiKeyParamName].ToString();
-            apiKey = formKey;
+            apiKey = form?[ApiKeyParamName].ToString();
             if (string.IsNullOrEmpty(action))
             {
-                var formAction = form?[ActionParamName].ToString();
-                action = formAction;
+                action = form?[ActionParamName].ToString();
             }
         }
 

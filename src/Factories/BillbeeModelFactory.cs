@@ -88,10 +88,8 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
     /// </returns>
     public virtual async Task<Store> GetScopeStoreAsync(int storeScope)
     {
-        Store store = (storeScope > 0 ? await _storeService.GetStoreByIdAsync(storeScope) : null)
+        return (storeScope > 0 ? await _storeService.GetStoreByIdAsync(storeScope) : null)
             ?? await _storeContext.GetCurrentStoreAsync();
-
-        return store;
     }
 
     /// <summary>
@@ -239,9 +237,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
             Value = "0",
         });
 
-        IList<SelectListItem> availableWarehouses = model.AvailableWarehouses;
-
-        availableWarehouses.Add(new SelectListItem
+        model.AvailableWarehouses.Add(new SelectListItem
         {
             Text = await GetLocaleValueAsync("Plugins.Misc.MelveVo.BillbeeIntegration.Configuration.StockWarehouseNotPinned"),
             Value = "0",
@@ -249,7 +245,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
 
         foreach (Warehouse warehouse in await _warehouseService.GetAllWarehousesAsync())
         {
-            availableWarehouses.Add(new SelectListItem { Text = warehouse.Name, Value = warehouse.Id.ToString(CultureInfo.InvariantCulture) });
+            model.AvailableWarehouses.Add(new SelectListItem { Text = warehouse.Name, Value = warehouse.Id.ToString(CultureInfo.InvariantCulture) });
         }
 
         IDictionary<string, int> paymentMapping =
@@ -275,14 +271,12 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
 
         foreach (BillbeeOrderState state in Enum.GetValues<BillbeeOrderState>())
         {
-            StateActionModel stateAction = new()
+            model.StateActions.Add(new StateActionModel
             {
                 StateId = (int)state,
                 StateName = await _locService.GetLocalizedEnumAsync(state),
                 ActionId = actionMapping.TryGetValue((int)state, out BillbeeStateAction action) ? (int)action : 0,
-            };
-
-            model.StateActions.Add(stateAction);
+            });
         }
 
         if (storeScope > 0)
@@ -536,7 +530,7 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
     public virtual async Task<BillbeeLogModel> PrepareLogModelAsync(BillbeeLog logItem, string storeName,
         string customOrderNumber, bool withDetails)
     {
-        BillbeeLogModel model = new()
+        return new BillbeeLogModel
         {
             Id = logItem.Id,
             CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(logItem.CreatedOnUtc, DateTimeKind.Utc),
@@ -558,8 +552,6 @@ public class BillbeeModelFactory(BillbeeOrderBuilder orderBuilder,
             Message = logItem.Message,
             Details = withDetails ? logItem.Details : null,
         };
-
-        return model;
     }
 
     private async Task<string> GetLocaleValueAsync(string key)

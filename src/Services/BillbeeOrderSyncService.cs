@@ -182,7 +182,6 @@ public class BillbeeOrderSyncService : IBillbeeOrderSyncService
 
         //rows that did not exist before are created as sent, not changed; a later change to that specific
         //order re-dirties its row again, setting the actual change timestamp then
-        var utcNowMarker = DateTime.UtcNow;
         foreach (var order in orders.Where(order => !existingIds.Contains(order.Id)))
             await _orderSyncRepository.InsertAsync(new BillbeeOrderSync
             {
@@ -193,7 +192,7 @@ public class BillbeeOrderSyncService : IBillbeeOrderSyncService
                 SentCount = 1,
                 //ChangedOnUtc is the order's creation time, as for rows created on demand
                 ChangedOnUtc = order.CreatedOnUtc,
-                CreatedOnUtc = utcNowMarker
+                CreatedOnUtc = utcNow
             }, false);
     }
 

@@ -250,8 +250,7 @@ public class BillbeeProductBuilder
         var languageId = store?.DefaultLanguageId > 0
             ? store.DefaultLanguageId
             : null as int?;
-        var localizedName = await _localizationService.GetLocalizedAsync(product, entity => entity.Name, languageId);
-        var title = localizedName;
+        var title = await _localizationService.GetLocalizedAsync(product, entity => entity.Name, languageId);
 
         if (combination is not null)
         {
