@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Misc.BillbeeIntegration
                 BasicAuthPassword = string.Empty,
                 AllStoresInOneConnection = false,
                 //only orders placed from now on are exported
-                ExportFromDateUtc = System.DateTime.UtcNow,
+                ExportFromDateUtc = DateTime.UtcNow,
                 ExportOrderStatusIds = BillbeeIntegrationDefaults.DefaultExportOrderStatusIds,
                 ExportUnpaidOrders = true,
                 ExportInCustomerCurrency = true,

@@ -238,7 +238,7 @@ public class BillbeeIntegrationSettingsController(BillbeeModelFactory modelFacto
             _notificationService.ErrorNotification(message);
     }
 
-    private async Task<(int ValidStatus, string? Body, string? Error)> _sendBillbeeAsync(
+    private async Task<(int Status, string? Body, string? Error)> _sendBillbeeAsync(
         System.Net.Http.HttpClient client, string url, BillbeeIntegrationSettings settings)
     {
         using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);

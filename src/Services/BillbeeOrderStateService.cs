@@ -193,9 +193,9 @@ public class BillbeeOrderStateService(
         
         var shipped = 0;
         var shipments = await _shipmentService.GetShipmentsByOrderIdAsync(order.Id);
-        foreach (var shipment in shipments.Where(on => order.PickupInStore
-                     ? on.ReadyForPickupDateUtc is null
-                     : on.ShippedDateUtc is null))
+        foreach (var shipment in shipments.Where(item => order.PickupInStore
+                     ? item.ReadyForPickupDateUtc is null
+                     : item.ShippedDateUtc is null))
         {
             if (string.IsNullOrWhiteSpace(shipment.TrackingNumber) && !string.IsNullOrWhiteSpace(trackingNumber))
             {
@@ -275,10 +275,10 @@ public class BillbeeOrderStateService(
         {
             var delivered = 0;
             foreach (var shipment in (await _shipmentService.GetShipmentsByOrderIdAsync(order.Id))
-                     .Where(on => order.PickupInStore
-                         ? on.ReadyForPickupDateUtc is not null
-                         : on.ShippedDateUtc is not null)
-                     .Where(on => on.DeliveryDateUtc is null))
+                     .Where(item => order.PickupInStore
+                         ? item.ReadyForPickupDateUtc is not null
+                         : item.ShippedDateUtc is not null)
+                     .Where(item => item.DeliveryDateUtc is null))
             {
                 await _orderProcessingService.DeliverAsync(shipment, settings.NotifyCustomerDelivered);
                 delivered++;
@@ -578,7 +578,7 @@ public class BillbeeOrderStateService(
             var settings = storeSettings[store.Id];
             if (!UseLookup(settings) && sharedSettings is not null)
                 settings = sharedSettings;
-            var lookUp = UseLookup(settings);
+            var useLookup = UseLookup(settings);
 
             foreach (var row in await _orderSyncService.GetTrackingPendingAsync(store.Id, BillbeeIntegrationDefaults.TrackingLookupBatchSize - processed))
             {
@@ -591,7 +591,7 @@ public class BillbeeOrderStateService(
                     continue;
                 }
 
-                var lookup = lookUp ? await _restClient.FindTrackingAsync(settings, order, false) : null;
+                var lookup = useLookup ? await _restClient.FindTrackingAsync(settings, order, false) : null;
                 await RunLockedAsync(order.Id, async () =>
                 {
                     var current = await _orderSyncService.GetByOrderIdAsync(order.Id);

@@ -35,7 +35,7 @@ public class BillbeeProductBuilder
     private readonly ITaxService _taxService;
     private readonly IWorkContext _workContext;
     private bool _measuresLoaded;
-    private Nop.Core.Domain.Directory.MeasureWeight? _weightMeasure;
+    private MeasureWeight? _weightMeasure;
     private MeasureDimension? _dimensionMeasure;
 
     public BillbeeProductBuilder(
@@ -386,7 +386,7 @@ public class BillbeeProductBuilder
         return billbeeProduct;
     }
 
-    protected virtual async Task<(Nop.Core.Domain.Directory.MeasureWeight? Weight, MeasureDimension? Dimension)> GetMeasuresAsync()
+    protected virtual async Task<(MeasureWeight? Weight, MeasureDimension? Dimension)> GetMeasuresAsync()
     {
         if (!_measuresLoaded)
         {

@@ -90,8 +90,8 @@ public class BillbeeStockService(
                     if (inventory == null)
                         return (BillbeeIntegrationDefaults.StockResults.MissingWarehouseRecord, BillbeeLogLevel.Warning);
 
-                    var warehouseDelta = inventory.StockQuantity - inventory.ReservedQuantity;
-                    var warehouseChange = quantity - warehouseDelta;
+                    var availableQuantity = inventory.StockQuantity - inventory.ReservedQuantity;
+                    var warehouseChange = quantity - availableQuantity;
                     if (warehouseChange == 0)
                         return ($"Warehouse {inventory.WarehouseId}: {BillbeeIntegrationDefaults.StockResults.ProcessedPrefix} {quantity}{BillbeeIntegrationDefaults.StockResults.ProcessedSuffix}", BillbeeLogLevel.Information);
 
@@ -104,7 +104,7 @@ public class BillbeeStockService(
                         inventory.WarehouseId,
                         message);
 
-                    return ($"Warehouse {inventory.WarehouseId}: {warehouseDelta} -> {quantity}; available: {inventory.StockQuantity}; reserved: {inventory.ReservedQuantity}", BillbeeLogLevel.Information);
+                    return ($"Warehouse {inventory.WarehouseId}: {availableQuantity} -> {quantity}; available: {inventory.StockQuantity}; reserved: {inventory.ReservedQuantity}", BillbeeLogLevel.Information);
                 }
 
                 break;
